@@ -29,7 +29,7 @@ namespace EpicPenWebInstaller
             public Guid? uuid { get; set; }
         }
 
-        static bool verifyFileHash;
+        static bool verifyFileHash = true;
 #pragma warning disable CS1998
         public static async Task<byte[]> CopyToAndHashAsync(Stream source, Stream destination, bool calculateHash, IProgress<long> progress, CancellationToken cancellationToken = default(CancellationToken), int bufferSize = 4096)
         {

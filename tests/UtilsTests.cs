@@ -60,6 +60,7 @@ namespace WebInstaller.Tests
             Assert.StartsWith(dataHome, saved);
             Assert.Equal(uuid.ToByteArray(), File.ReadAllBytes(saved));
             Assert.Equal(uuid, (Guid?)buildInfo.uuid);
+            Directory.Delete(dataHome, true);
         }
 
         [Fact]
@@ -76,6 +77,28 @@ namespace WebInstaller.Tests
             Assert.Equal(SHA512.Create().ComputeHash(data), hash);
             Assert.Equal(data.Length, progress.Reports.Last());
             Assert.Null(await Utils.CopyToAndHashAsync(new MemoryStream(data), new MemoryStream(), false, progress, bufferSize: 16));
+        }
+
+        [Fact]
+        public async Task DownloadAndRunLatestInstallerRunsTheServedInstaller()
+        {
+            var served = Path.Combine(Git("rev-parse --show-toplevel"), "stubs", "Installer", "bin", "Debug", "net48", "Installer.exe");
+            var before = Directory.GetFiles(Path.GetTempPath(), "ep.setup.*.exe");
+            var statuses = new List<Utils.InstallerDownloadStatus>();
+            var progress = new List<double>();
+
+            await Utils.DownloadAndRunLatestInstaller(statuses.Add, progress.Add);
+
+            var saved = Directory.GetFiles(Path.GetTempPath(), "ep.setup.*.exe").Except(before).Single();
+            Assert.Equal(new[] { Utils.InstallerDownloadStatus.Requested, Utils.InstallerDownloadStatus.Downloading, Utils.InstallerDownloadStatus.Completed }, statuses.ToArray());
+            Assert.Equal(1, progress.Last());
+            Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(saved));
+            var stopwatch = Stopwatch.StartNew();
+            while (!File.Exists(saved + ".args") && stopwatch.Elapsed < TimeSpan.FromSeconds(30))
+                await Task.Delay(100);
+            Assert.Equal("--webInstaller", File.ReadAllLines(saved + ".args").Last());
+            File.Delete(saved);
+            File.Delete(saved + ".args");
         }
     }
 }
