@@ -16,7 +16,11 @@ namespace EpicPenWebInstaller
     class Utils
     {
         public enum Product { epicpen, tokyo };
+#if TOKYO
+        public static Product product = Product.tokyo;
+#else
         public static Product product;
+#endif
 
         public class BuildInfo
         {
