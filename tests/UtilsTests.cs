@@ -35,6 +35,7 @@ namespace WebInstaller.Tests
 
             Assert.Equal(Git("rev-parse HEAD"), buildInfo.gitSHA);
             Assert.Equal(informationalVersion.Split('+')[0], buildInfo.version);
+            Assert.Equal(Git("rev-parse --abbrev-ref HEAD"), buildInfo.branchName);
             Assert.Equal("0", buildInfo.buildId);
             Assert.Null(buildInfo.uuid);
         }
