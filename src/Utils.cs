@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -224,7 +225,8 @@ namespace EpicPenWebInstaller
                         progress(1);
                     }
 
-                    Process.Start(filePath, String.Join(" ", Environment.GetCommandLineArgs().Append("--webInstaller")));
+                    Process.Start(filePath, String.Join(" ", Environment.GetCommandLineArgs().Skip(1).Append("--webInstaller")
+                        .Select(arg => "\"" + Regex.Replace(arg, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"")));
                     status(InstallerDownloadStatus.Completed);
                 }
                 else

@@ -97,7 +97,7 @@ namespace WebInstaller.Tests
             var stopwatch = Stopwatch.StartNew();
             while (!File.Exists(saved + ".args") && stopwatch.Elapsed < TimeSpan.FromSeconds(30))
                 await Task.Delay(100);
-            Assert.Equal("--webInstaller", File.ReadAllLines(saved + ".args").Last());
+            Assert.Equal(Environment.GetCommandLineArgs().Skip(1).Append("--webInstaller"), File.ReadAllLines(saved + ".args"));
             File.Delete(saved);
             File.Delete(saved + ".args");
         }
