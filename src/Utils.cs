@@ -121,9 +121,9 @@ namespace EpicPenWebInstaller
 
         static string GetInstallerAssemblyDownloadURL()
         {
-            bool isOSX86 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
+            bool isArm64 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
 
-            var s = $"https://distribution.{((product == Product.tokyo) ? "tokyo.example" : "epicpen.example")}/win/{((isOSX86) ? "arm64" : "x64")}/stable/standalone?client=webInstaller&clientVersion={Assembly.GetExecutingAssembly().GetName().Version}";
+            var s = $"https://distribution.{((product == Product.tokyo) ? "tokyo.example" : "epicpen.example")}/win/{((isArm64) ? "arm64" : "x64")}/stable/standalone?client=webInstaller&clientVersion={Assembly.GetExecutingAssembly().GetName().Version}";
             return s;
         }
 
