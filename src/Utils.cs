@@ -123,8 +123,7 @@ namespace EpicPenWebInstaller
         {
             bool isArm64 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
 
-            var s = $"https://distribution.{((product == Product.tokyo) ? "tokyo.example" : "epicpen.example")}/win/{((isArm64) ? "arm64" : "x64")}/stable/standalone?client=webInstaller&clientVersion={Assembly.GetExecutingAssembly().GetName().Version}";
-            return s;
+            return $"https://distribution.{((product == Product.tokyo) ? "tokyo.example" : "epicpen.example")}/win/{((isArm64) ? "arm64" : "x64")}/stable/standalone?client=webInstaller&clientVersion={Assembly.GetExecutingAssembly().GetName().Version}";
         }
 
         public static Guid? ReadUUID()
