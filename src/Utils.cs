@@ -87,8 +87,8 @@ namespace EpicPenWebInstaller
 
             var uuid = ReadUUID();
 
-            using (Stream? stream = assembly.GetManifestResourceStream(buildInfoManifestName))
-            using (StreamReader? reader = new StreamReader(stream))
+            using (Stream stream = assembly.GetManifestResourceStream(buildInfoManifestName))
+            using (StreamReader reader = new StreamReader(stream))
             {
                 string result = reader.ReadToEnd();
 
